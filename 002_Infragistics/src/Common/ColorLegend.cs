@@ -1,6 +1,7 @@
 /*
- * Draws a vertical colour bar whose colours come from a Scale's GetColor, with value labels placed
- * at the scale's positions for evenly spaced values. The legend registers itself with its current
+ * Draws a vertical or horizontal colour bar whose colours come from a Scale's GetColor, with value
+ * labels placed at the scale's positions for evenly spaced values. The legend registers itself
+ * with its current
  * Scale and listens to that scale's PropertyChanged. It also redraws when its drawing canvas is
  * resized or when the scale calls ScaleChanged. All drawing goes into one Canvas created in the
  * constructor, which is handed to the template's ContentPresenter once the template is applied.
@@ -377,7 +378,9 @@ namespace Infragistics.Common
         }
 
         /// <summary>
-        /// Checks the same preconditions as RefreshVertical.
+        /// Checks the same preconditions as RefreshVertical and draws the same bar turned: low
+        /// values at the left, labels below the bar for LabelPosition.Bottom and above it
+        /// otherwise.
         /// </summary>
         private void RefreshHorizontal()
         {
@@ -387,7 +390,63 @@ namespace Infragistics.Common
                 !MathUtil.IsFinite(localScale.ActualMaximumValue) ||
                 localScale.Colors == null)
                 return;
-            
+            var width = (int)content.ActualWidth;
+            var height = (int)content.ActualHeight;
+            content.Children.Clear();
+            content.Children.Add(_rectangle);
+
+            if (width > 0 && height > 0)
+            {
+                // One 1-pixel column per canvas column, t running from 0 at the left to 1 at the
+                // right.
+                var drawing = new System.Windows.Media.DrawingVisual();
+                var drawingContext = drawing.RenderOpen();
+                var rect = new System.Windows.Rect(0, 0, 1, height);
+                for (int x = 0; x < width; x++)
+                {
+                    rect.X = x;
+                    drawingContext.DrawRectangle(new System.Windows.Media.SolidColorBrush(localScale.GetColor((double)x / (width - 1))), null, rect);
+                }
+                drawingContext.Close();
+                var img = new System.Windows.Media.Imaging.RenderTargetBitmap(width, height, 0, 0, System.Windows.Media.PixelFormats.Default);
+                img.Render(drawing);
+                (_rectangle.Fill as System.Windows.Media.ImageBrush).ImageSource = img;
+            }
+            _rectangle.Width = width;
+            _rectangle.Height = height;
+
+            if (localScale.ActualMaximumValue > localScale.ActualMinimumValue)
+            {
+                // Steps, candidates and format as in RefreshVertical.
+                var labelStep = MathUtil.NiceRound((localScale.ActualMaximumValue - localScale.ActualMinimumValue).NiceCeiling() / 11);
+                var numDigits = (int)Math.Max(-Math.Floor(Math.Log10(labelStep)), 0);
+                var format = localScale.LabelFormat != null ? localScale.LabelFormat.Replace("{precision}", numDigits.ToString()) : "{0:N1}";
+                for (int n = (int)Math.Round(localScale.ActualMinimumValue / labelStep); n <= (int)Math.Round(localScale.ActualMaximumValue / labelStep); ++n)
+                {
+                    var val = n * labelStep;
+                    var x = localScale.GetScaledValue(val) * width;
+                    if (x >= 0 && x <= width)
+                    {
+                        var txt = new TextBlock
+                        {
+                            Text = string.Format(format, Math.Round(val, numDigits)),
+                            Foreground = this.Foreground,
+                            FontSize = this.FontSize,
+                            FontStyle = this.FontStyle,
+                            FontWeight = this.FontWeight,
+                            FontFamily = this.FontFamily,
+                        };
+                        // Centred on its value's column, LabelMargin below or above the bar.
+                        txt.Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
+                        Canvas.SetLeft(txt, x - 0.5 * txt.DesiredSize.Width);
+                        if (LabelPosition == Common.LabelPosition.Bottom)
+                            Canvas.SetTop(txt, height + LabelMargin);
+                        else
+                            Canvas.SetBottom(txt, height + LabelMargin);
+                        content.Children.Add(txt);
+                    }
+                }
+            }
         }
     }
 }

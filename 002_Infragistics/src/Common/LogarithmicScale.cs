@@ -12,13 +12,13 @@ namespace Infragistics.Common
 
 		#region Members
         internal const string MinimumValuePropertyName = "MinimumValue";
-		public static readonly DependencyProperty MinimumValueProperty =			DependencyProperty.Register(MinimumValuePropertyName, typeof(double), typeof(LogarithmicScale), 				new PropertyMetadata(new PropertyChangedCallback((o, e) =>
+		public static readonly DependencyProperty MinimumValueProperty =			DependencyProperty.Register(MinimumValuePropertyName, typeof(double), typeof(LogarithmicScale), 				new PropertyMetadata(double.NaN, new PropertyChangedCallback((o, e) =>
             {
                 (o as LogarithmicScale).OnPropertyChanged(new PropertyChangedEventArgs<double>(MinimumValuePropertyName, (double)e.OldValue, (double)e.NewValue));
             })));
 
 		internal const string MaximumValuePropertyName = "MaximumValue";
-		public static readonly DependencyProperty MaximumValueProperty =			DependencyProperty.Register(MaximumValuePropertyName, typeof(double), typeof(LogarithmicScale), 				new PropertyMetadata(new PropertyChangedCallback((o, e) =>
+		public static readonly DependencyProperty MaximumValueProperty =			DependencyProperty.Register(MaximumValuePropertyName, typeof(double), typeof(LogarithmicScale), 				new PropertyMetadata(double.NaN, new PropertyChangedCallback((o, e) =>
             {
                 (o as LogarithmicScale).OnPropertyChanged(new PropertyChangedEventArgs<double>(MaximumValuePropertyName, (double)e.OldValue, (double)e.NewValue));
             })));
@@ -41,7 +41,7 @@ namespace Infragistics.Common
 
 		public override double GetUnscaledValue(double scaledValue)
 		{
-			throw new NotImplementedException();
+			return Math.Exp(Math.Log(this.ActualMinimumValue) * (1 - scaledValue) + Math.Log(this.ActualMaximumValue) * scaledValue);
 		}
 
 		public override bool DoAutoRange()

@@ -314,8 +314,8 @@ namespace Infragistics.Controls.Charts
 		protected override void OnMouseLeftButtonUp( MouseButtonEventArgs ea )
 		{
 			// Ends a drag started in OnMouseLeftButtonDown by clearing the flag, returning to Idle
-			// and releasing capture; without a drag, pick runs and the release is reported through
-			// SeriesMouseUp.
+			// and releasing capture; without a drag, pick runs and a release over the series is
+			// reported through SeriesMouseUp.
 			if(this.trackballing)
 			{
 				//reset trackballing
@@ -327,8 +327,10 @@ namespace Infragistics.Controls.Charts
 			else if (this.SeriesMouseUp != null)
 			{
 				Point3D hitPoint;
-				pick( out hitPoint, ea.GetPosition( viewport3D ) );
-				this.SeriesMouseUp( this, null );
+				if (pick( out hitPoint, ea.GetPosition( viewport3D ) ))
+				{
+					this.SeriesMouseUp( this, new Chart3DMouseButtonEventArgs( ea, hitPoint ) );
+				}
 			}
 
 			base.OnMouseLeftButtonUp( ea );

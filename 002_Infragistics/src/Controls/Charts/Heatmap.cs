@@ -1060,6 +1060,7 @@ namespace Infragistics.Controls.Charts
                         e.NewValue.RegisterScaleable(this);
                         e.NewValue.PropertyChanged += OnScalePropertyChanged;
                     }
+                    _palette = null;
                     RefreshHeatmap();
                 }
                     break;
@@ -1109,6 +1110,7 @@ namespace Infragistics.Controls.Charts
                 case HighlightStylePropertyName:
                 case StrokePropertyName:
                 case StrokeThicknessPropertyName:
+                case TextAlignmentPropertyName:
                     break;
                 default:
                     throw new ArgumentException("Not Supported", ea.PropertyName);
@@ -1117,6 +1119,7 @@ namespace Infragistics.Controls.Charts
 
         private void OnScalePropertyChanged(object sender, PropertyChangedEventArgs e)
         {
+            _palette = null;
             RefreshHeatmap();
         }
 
