@@ -12,9 +12,11 @@ namespace Infragistics.Controls.Charts
         public Chart3DMouseButtonEventArgs(MouseButtonEventArgs mouseButtonEventArgs, Point3D point)
             : base(mouseButtonEventArgs, point)
         {
-            MouseButtonEventArgs = mouseButtonEventArgs;
         }
 
-        public MouseButtonEventArgs MouseButtonEventArgs { get; private set; }
+        public MouseButtonEventArgs MouseButtonEventArgs
+        {
+            get { return (MouseButtonEventArgs)MouseEventArgs; }
+        }
     }
 }
