@@ -51,23 +51,23 @@ namespace CrashReporter
 
                     if (fileName != string.Empty)
                     {
-                        System.IO.FileStream fileStream = System.IO.File.Create(entryPath);
-                        int num = 2048;
-                        byte[] array = new byte[2048];
-
-                        while (true)
+                        using (System.IO.FileStream fileStream = System.IO.File.Create(entryPath))
                         {
-                            num = zipInputStream.Read(array, 0, array.Length);
+                            int num = 2048;
+                            byte[] array = new byte[2048];
 
-                            if (num <= 0)
+                            while (true)
                             {
-                                break;
+                                num = zipInputStream.Read(array, 0, array.Length);
+
+                                if (num <= 0)
+                                {
+                                    break;
+                                }
+
+                                fileStream.Write(array, 0, num);
                             }
-
-                            fileStream.Write(array, 0, num);
                         }
-
-                        fileStream.Close();
                     }
                 }
 
