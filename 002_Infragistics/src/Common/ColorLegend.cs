@@ -3,7 +3,8 @@
  * labels placed at the scale's positions for evenly spaced values. The legend registers itself
  * with its current
  * Scale and listens to that scale's PropertyChanged. It also redraws when its drawing canvas is
- * resized or when the scale calls ScaleChanged. All drawing goes into one Canvas created in the
+ * resized, when Orientation, LabelPosition or LabelMargin changes, or when the scale calls
+ * ScaleChanged. All drawing goes into one Canvas created in the
  * constructor, which is handed to the template's ContentPresenter once the template is applied.
  * Focus and mouse events switch the template's visual states.
  */
@@ -189,6 +190,9 @@ namespace Infragistics.Common
             switch (ea.PropertyName)
             {
                 case OrientationPropertyName:
+                case LabelPositionPropertyName:
+                case LabelMarginPropertyName:
+                    Refresh(false);
                     break;
                 case ScalePropertyName:
                     {

@@ -42,6 +42,9 @@ namespace Infragistics.Common
 
         public override double GetUnscaledValue(double scaledValue)
 		{
+			if (this.IsInverted)
+				scaledValue = 1 - scaledValue;
+
 			return this.ActualMinimumValue * (1 - scaledValue) + this.ActualMaximumValue * scaledValue;
 		}
 
@@ -57,8 +60,10 @@ namespace Infragistics.Common
                     var scaleableValues = scaleable.ScaleableValues(this);
                     if (scaleableValues != null)
 					{
-						minimumValue = Math.Min(minimumValue, scaleableValues.Minimum);
-						maximumValue = Math.Max(maximumValue, scaleableValues.Maximum);
+						if (double.IsNaN(this.MinimumValue))
+							minimumValue = Math.Min(minimumValue, scaleableValues.Minimum);
+						if (double.IsNaN(this.MaximumValue))
+							maximumValue = Math.Max(maximumValue, scaleableValues.Maximum);
 					}
 				}
 

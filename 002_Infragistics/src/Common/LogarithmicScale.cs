@@ -41,6 +41,9 @@ namespace Infragistics.Common
 
 		public override double GetUnscaledValue(double scaledValue)
 		{
+			if (this.IsInverted)
+				scaledValue = 1 - scaledValue;
+
 			return Math.Exp(Math.Log(this.ActualMinimumValue) * (1 - scaledValue) + Math.Log(this.ActualMaximumValue) * scaledValue);
 		}
 
@@ -54,8 +57,10 @@ namespace Infragistics.Common
 					FastDoubleColumn scaleableValues = scaleable.ScaleableValues(this);
 					if (scaleableValues != null)
 					{
-						minimumValue = Math.Min(minimumValue, scaleableValues.Minimum);
-						maximumValue = Math.Max(maximumValue, scaleableValues.Maximum);
+						if (double.IsNaN(this.MinimumValue))
+							minimumValue = Math.Min(minimumValue, scaleableValues.Minimum);
+						if (double.IsNaN(this.MaximumValue))
+							maximumValue = Math.Max(maximumValue, scaleableValues.Maximum);
 					}
 				}
 

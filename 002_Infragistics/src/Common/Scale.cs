@@ -51,7 +51,7 @@ namespace Infragistics.Common
 		internal static Color DefaultColorPropertyDefault = System.Windows.Media.Colors.White;
 		public static readonly DependencyProperty DefaultColorProperty =			DependencyProperty.Register(DefaultColorPropertyName, typeof(Color), typeof(Scale), 				new PropertyMetadata(DefaultColorPropertyDefault, new PropertyChangedCallback((o, e) =>
             {
-                ((Scale)o).OnPropertyChanged(new PropertyChangedEventArgs<Color>(ColorsPropertyName, (Color)e.OldValue, (Color)e.NewValue));
+                ((Scale)o).OnPropertyChanged(new PropertyChangedEventArgs<Color>(DefaultColorPropertyName, (Color)e.OldValue, (Color)e.NewValue));
             })));
 
         internal const string BrushesPropertyName = "Brushes";
@@ -62,13 +62,13 @@ namespace Infragistics.Common
             })));
 
 		internal const string SizesPropertyName = "Sizes";
-		public static readonly DependencyProperty SizesProperty = DependencyProperty.Register(SizesPropertyName, typeof(IList<double>), typeof(Scale),
+		public static readonly DependencyProperty SizesProperty = DependencyProperty.Register(SizesPropertyName, typeof(DoubleCollection), typeof(Scale),
 			new PropertyMetadata(new PropertyChangedCallback((o, e) =>
             {
 				(o as Scale).OnPropertyChanged(new PropertyChangedEventArgs<DoubleCollection>(SizesPropertyName, (DoubleCollection)e.OldValue, (DoubleCollection)e.NewValue));
             })));
 
-        private const string ActualMinimumValuePropertyName = "AcutalMinimumValue";
+        private const string ActualMinimumValuePropertyName = "ActualMinimumValue";
         private double actualMinimumValue = double.NaN;
 		public double ActualMinimumValue
 		{
@@ -88,7 +88,7 @@ namespace Infragistics.Common
 			}
 		}
 
-		private const string ActualMaximumValuePropertyName = "AcutalMaximumValue";
+		private const string ActualMaximumValuePropertyName = "ActualMaximumValue";
 		private double actualMaximumValue = double.NaN;
 		public double ActualMaximumValue
 		{
@@ -177,7 +177,7 @@ namespace Infragistics.Common
 						{
 							double j = (double)(this.Colors.Count - 1) * i / (this.colors.Length - 1);
 							int jFloor = (int)Math.Floor(j);
-                            this.colors[i] = ColorUtil.FromARGBInterpolation(this.Colors[jFloor], j - jFloor, this.Colors[jFloor + 1]);
+                            this.colors[i] = ColorUtil.FromARGBInterpolation(this.Colors[jFloor], j - jFloor, this.Colors[Math.Min(jFloor + 1, this.Colors.Count - 1)]);
 						}
                         this.colors[this.colors.Length - 1] = this.Colors[this.Colors.Count - 1];
 					}
@@ -190,7 +190,7 @@ namespace Infragistics.Common
                         {
                             double j = (double)(this.Brushes.Count - 1) * i / (this.brushes.Length - 1);
                             int jFloor = (int)Math.Floor(j);
-                            this.brushes[i] = BrushUtil.FromInterpolation(this.Brushes[jFloor], j - jFloor, this.Brushes[jFloor + 1]);
+                            this.brushes[i] = BrushUtil.FromInterpolation(this.Brushes[jFloor], j - jFloor, this.Brushes[Math.Min(jFloor + 1, this.Brushes.Count - 1)]);
                         }
                         this.brushes[this.brushes.Length - 1] = this.Brushes[this.Brushes.Count - 1];
                     }
@@ -270,7 +270,7 @@ namespace Infragistics.Common
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
 			double unscaledValue = 
-				value.GetType() == typeof(double) ? 
+				value is double ? 
 					(double)value :
 					Double.NaN;
 
@@ -287,7 +287,7 @@ namespace Infragistics.Common
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
 			double scaledValue = 
-				value.GetType() == typeof(double) ? 
+				value is double ? 
 					(double)value :
 					Double.NaN; 
 

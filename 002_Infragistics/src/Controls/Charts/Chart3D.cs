@@ -1177,7 +1177,7 @@ namespace Infragistics.Controls.Charts
 			// and pd = 1, while dt = 10 gives −1, raised to 0. It fills the {precision}
 			// placeholder in LabelFormat and sets the rounding of each label.
 			int pd = (int)Math.Max( -Math.Floor( Math.Log10( dt ) ), 0 );
-			var format = scale.LabelFormat != null ? scale.LabelFormat.Replace( "{precision}", pd.ToString() ) : null;
+			var format = (scale.LabelFormat ?? "{0:N{precision}}").Replace( "{precision}", pd.ToString() );
 
 			// Labels and the title go on one of the two edges parallel to the axis, o + t0 or o +
 			// t1. The far ends of both are projected, and the one with the smaller projected depth

@@ -529,12 +529,15 @@ namespace Infragistics.Controls.Charts
             IList columns = ColumnsSource as IList;
             IList rows = RowsSource as IList;
 
+            if (array == null)
+                return;
+
             msg.Append(" ");
 
             for (int col = 0; col < array.GetLength(1); col++)
             {
                 msg.Append(",");
-                msg.Append(columnFormatter.Format(columns[col]));
+                msg.Append(columnFormatter.Format(columns != null && col < columns.Count ? columns[col] : null));
             }
             msg.Append("\n");
 
@@ -542,7 +545,7 @@ namespace Infragistics.Controls.Charts
 
             for (int row = 0; row < array.GetLength(0); row++)
             {
-                msg.Append(rowFormatter.Format(rows[row]));
+                msg.Append(rowFormatter.Format(rows != null && row < rows.Count ? rows[row] : null));
                 for (int col = 0; col < array.GetLength(1); col++)
                 {
                     msg.Append(", ");
@@ -765,12 +768,15 @@ namespace Infragistics.Controls.Charts
                             {
                                 matrix[row - 1].Add(Double.NaN);
                             }
-                            matrix[row - 1][col - 1] = Double.Parse(reader.Value);
+                            matrix[row - 1][col - 1] = Double.Parse(reader.Value, System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
                     continue;
                 }
             }
+
+            if (rows == null)
+                return;
 
             int rowCount = rows.Count;
             int colCount = columns.Count;
@@ -784,14 +790,19 @@ namespace Infragistics.Controls.Charts
             {
                 for (int c = 0; c < colCount; c++)
                 {
-                    array[r, c] = matrix[r][c];
+                    array[r, c] = c < matrix[r].Count ? matrix[r][c] : Double.NaN;
+                    if (Double.IsNaN(array[r, c]))
+                        continue;
                     minValue = Math.Min(minValue, array[r, c]);
                     maxValue = Math.Max(maxValue, array[r, c]);
                 }
             }
 
-            scale.MinimumValue = minValue;
-            scale.MaximumValue = maxValue;
+            if (scale != null)
+            {
+                scale.MinimumValue = minValue;
+                scale.MaximumValue = maxValue;
+            }
 
             ColumnsSource = columns;
             ColumnFormat = null;
@@ -1312,7 +1323,7 @@ namespace Infragistics.Controls.Charts
 
                     if (wb == null || wb.PixelWidth != viewportWidth || wb.PixelHeight != viewportHeight)
                     {
-                        wb = new WriteableBitmap((int)viewportWidth, (int)viewportHeight, 96, 96, PixelFormats.Bgra32, null);
+                        wb = new WriteableBitmap((int)viewportWidth, (int)viewportHeight, 96, 96, PixelFormats.Pbgra32, null);
                         imageBrush.ImageSource = wb;
                     }
 
@@ -1391,9 +1402,13 @@ namespace Infragistics.Controls.Charts
                             x0 = x1;
                         }
 
-                        graphics.Dispose();
+                        font.Dispose();
+                        foreBrush.Dispose();
                     }
 
+                    graphics.Dispose();
+                    stringFormat.Dispose();
+                    nullBrush.Dispose();
                     bitmap.Dispose();
                     wb.AddDirtyRect(new Int32Rect(0, 0, (int)viewportWidth, (int)viewportHeight));
                     wb.Unlock();

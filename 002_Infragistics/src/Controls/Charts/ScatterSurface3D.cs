@@ -598,7 +598,7 @@ namespace Infragistics.Controls.Charts
             Scale yScale = YAxis;
             Scale zScale = ValueAxis;
 
-            if (xScale != null && xColumn != null && yColumn != null && valueColumn != null)
+            if (xScale != null && yScale != null && zScale != null && xColumn != null && yColumn != null && valueColumn != null)
             {
                 double x = xScale.GetScaledValue(this.xColumn[index]);
                 double y = yScale.GetScaledValue(this.yColumn[index]);
