@@ -82,24 +82,18 @@ namespace CrashReporter
 
             try
             {
-                string[] array = System.Environment.StackTrace.Split(new char[]
+                string[] stackLines = System.Environment.StackTrace.Split(new char[]
                 {
                     '\n'
                 });
-                System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
-                string[] array2 = array;
-                int i = 0;
+                System.Collections.Generic.List<string> frames = new System.Collections.Generic.List<string>();
 
-                while (i < array2.Length)
+                foreach (string line in stackLines)
                 {
-                    string item = array2[i];
-
-                    if (item.Contains(StringTable.LocalStrings.StackFrameFilter()) && !item.Contains(StringTable.LocalStrings.StackFrameExclusion()))
+                    if (line.Contains(StringTable.LocalStrings.StackFrameFilter()) && !line.Contains(StringTable.LocalStrings.StackFrameExclusion()))
                     {
-                        list.Add(item);
+                        frames.Add(line);
                     }
-
-                    i++;
                 }
 
                 System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
@@ -113,19 +107,15 @@ namespace CrashReporter
                 if (includeStackTrace)
                 {
                     streamWriter.WriteLine(StringTable.LocalStrings.StackTraceTitle());
-                    string[] array3 = list.ToArray();
-
-                    for (int j = 0; j < array3.Length; j++)
+                    foreach (string frame in frames)
                     {
-                        string value = array3[j];
-                        streamWriter.Write(value);
+                        streamWriter.Write(frame);
                     }
                 }
 
                 streamWriter.WriteLine(StringTable.LocalStrings.Separator());
                 streamWriter.WriteLine(StringTable.LocalStrings.SectionHeader());
                 streamWriter.WriteLine(StringTable.LocalStrings.Separator());
-                streamWriter.Flush();
                 streamWriter.Flush();
             }
             catch (System.IO.IOException)
@@ -178,9 +168,8 @@ namespace CrashReporter
 
                 if (exception != null)
                 {
-                    string value = ErrorLog.FormatException(exception);
                     stringBuilder.Append(StringTable.LocalStrings.FieldSeparator());
-                    stringBuilder.Append(value);
+                    stringBuilder.Append(ErrorLog.FormatException(exception));
                 }
 
                 stringBuilder.Append(StringTable.LocalStrings.EntryTerminator());

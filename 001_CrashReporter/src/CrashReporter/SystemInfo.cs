@@ -13,16 +13,16 @@ namespace CrashReporter
 
         public static string GetSystemInfo()
         {
-            string text = StringTable.LocalStrings.SystemInfoHeader();
-            text = text + StringTable.LocalStrings.MachineNameLabel() + System.Environment.MachineName.ToString() + StringTable.LocalStrings.FieldSeparator();
-            text = text + StringTable.LocalStrings.UserNameLabel() + System.Environment.UserName.ToString() + StringTable.LocalStrings.FieldSeparator();
-            text = text + StringTable.LocalStrings.OsVersionLabel() + System.Environment.OSVersion.ToString() + StringTable.LocalStrings.FieldSeparator();
-            text = text + StringTable.LocalStrings.ClrVersionLabel() + System.Environment.Version.ToString() + StringTable.LocalStrings.FieldSeparator();
-            text = text + StringTable.LocalStrings.Is64BitOsLabel() + System.Environment.Is64BitOperatingSystem.ToString() + StringTable.LocalStrings.FieldSeparator();
-            text = text + StringTable.LocalStrings.ProcessorCountLabel() + System.Environment.ProcessorCount.ToString() + StringTable.LocalStrings.FieldSeparator();
-            text = text + StringTable.LocalStrings.Is64BitProcessLabel() + System.Environment.Is64BitProcess.ToString() + StringTable.LocalStrings.FieldSeparator();
-            text = text + StringTable.LocalStrings.PageSizeLabel() + System.Environment.SystemPageSize.ToString() + StringTable.LocalStrings.FieldSeparator();
-            return text + StringTable.LocalStrings.WorkingSetLabel() + System.Environment.WorkingSet.ToString() + StringTable.LocalStrings.FieldSeparator();
+            string info = StringTable.LocalStrings.SystemInfoHeader();
+            info = info + StringTable.LocalStrings.MachineNameLabel() + System.Environment.MachineName + StringTable.LocalStrings.FieldSeparator();
+            info = info + StringTable.LocalStrings.UserNameLabel() + System.Environment.UserName + StringTable.LocalStrings.FieldSeparator();
+            info = info + StringTable.LocalStrings.OsVersionLabel() + System.Environment.OSVersion.ToString() + StringTable.LocalStrings.FieldSeparator();
+            info = info + StringTable.LocalStrings.ClrVersionLabel() + System.Environment.Version.ToString() + StringTable.LocalStrings.FieldSeparator();
+            info = info + StringTable.LocalStrings.Is64BitOsLabel() + System.Environment.Is64BitOperatingSystem.ToString() + StringTable.LocalStrings.FieldSeparator();
+            info = info + StringTable.LocalStrings.ProcessorCountLabel() + System.Environment.ProcessorCount.ToString() + StringTable.LocalStrings.FieldSeparator();
+            info = info + StringTable.LocalStrings.Is64BitProcessLabel() + System.Environment.Is64BitProcess.ToString() + StringTable.LocalStrings.FieldSeparator();
+            info = info + StringTable.LocalStrings.PageSizeLabel() + System.Environment.SystemPageSize.ToString() + StringTable.LocalStrings.FieldSeparator();
+            return info + StringTable.LocalStrings.WorkingSetLabel() + System.Environment.WorkingSet.ToString() + StringTable.LocalStrings.FieldSeparator();
         }
     }
 }

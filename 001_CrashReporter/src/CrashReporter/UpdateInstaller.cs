@@ -53,19 +53,18 @@ namespace CrashReporter
                     {
                         using (System.IO.FileStream fileStream = System.IO.File.Create(entryPath))
                         {
-                            int num = 2048;
-                            byte[] array = new byte[2048];
+                            byte[] buffer = new byte[2048];
 
                             while (true)
                             {
-                                num = zipInputStream.Read(array, 0, array.Length);
+                                int count = zipInputStream.Read(buffer, 0, buffer.Length);
 
-                                if (num <= 0)
+                                if (count <= 0)
                                 {
                                     break;
                                 }
 
-                                fileStream.Write(array, 0, num);
+                                fileStream.Write(buffer, 0, count);
                             }
                         }
                     }
