@@ -83,7 +83,7 @@ namespace Infragistics.Common
             content.SizeChanged += (o,e) => Refresh(false);
             // Kept in a field so the same delegate instance is added to and removed from each
             // scale; only a change of the scale's Colors triggers a redraw.
-            scale_PropertyChanged = (o, e) => { if (e.PropertyName == "Colors") Refresh(false); };
+            scale_PropertyChanged = (o, e) => { if (e.PropertyName == Scale.ColorsPropertyName) Refresh(false); };
         }
 
         public override void OnApplyTemplate()
@@ -275,8 +275,6 @@ namespace Infragistics.Common
             // Sizes are truncated to whole pixels for the bitmap, so 40.7 becomes 40.
             var width = (int)content.ActualWidth;
             var height = (int)content.ActualHeight;
-            var cwidth = (int)content.ActualWidth;
-            var cheight = (int)content.ActualHeight;
             // Clearing removes the last refresh's labels, and the bar is added back first so the
             // labels render above it.
             content.Children.Clear();
@@ -287,31 +285,31 @@ namespace Infragistics.Common
 			// Due to a bug (?) in WPF, hi-res image brushes (height >= ~65520 pixels) simply won't 
 			// render, so we need to generate one of the right size.
 			//
-            if (cwidth > 0 && cheight > 0)
+            if (width > 0 && height > 0)
             {
                 // Paints one 1-pixel row per canvas row into a bitmap of exactly the canvas size.
                 var drawing = new System.Windows.Media.DrawingVisual();
                 var drawingContext = drawing.RenderOpen();
-                var rect = new System.Windows.Rect(0, 0, cwidth, 1);
-                for (int y = 0; y < cheight; y++)
+                var rect = new System.Windows.Rect(0, 0, width, 1);
+                for (int y = 0; y < height; y++)
                 {
-                    // t runs from 0 to 1 while rows are written bottom-up; for cheight 101, y 0
+                    // t runs from 0 to 1 while rows are written bottom-up; for height 101, y 0
                     // gives t 0 at row 100 (the bottom) and y 100 gives t 1 at row 0 (the top), so
                     // low scale values sit at the bottom.
-                    double t = (double)y / (cheight - 1);
+                    double t = (double)y / (height - 1);
                     var clr = localScale.GetColor(t);
                     var brush = new System.Windows.Media.SolidColorBrush(clr);
-                    rect.Y = cheight - 1 - y;
+                    rect.Y = height - 1 - y;
                     drawingContext.DrawRectangle(brush, null, rect);
                 }
                 drawingContext.Close();
-                var img = new System.Windows.Media.Imaging.RenderTargetBitmap(cwidth, cheight, 0, 0, System.Windows.Media.PixelFormats.Default);
+                var img = new System.Windows.Media.Imaging.RenderTargetBitmap(width, height, 0, 0, System.Windows.Media.PixelFormats.Default);
                 img.Render(drawing);
                 (_rectangle.Fill as System.Windows.Media.ImageBrush).ImageSource = img;
             }
             // The rectangle is sized to the canvas even when no bitmap was made.
-            _rectangle.Width = cwidth;
-            _rectangle.Height = cheight;
+            _rectangle.Width = width;
+            _rectangle.Height = height;
 
             // Labels need a positive range, so equal bounds produce only the bar.
             if (localScale.ActualMaximumValue > localScale.ActualMinimumValue)
