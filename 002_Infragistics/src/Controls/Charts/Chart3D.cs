@@ -1194,7 +1194,7 @@ namespace Infragistics.Controls.Charts
 				var point = modelToViewport( projection, p1 + d * 0.5 );
 				var t = new TextBlock() { Text = scale.Title };
 				this.overlay.Children.Add( t );
-				t.SetBinding( FrameworkElement.StyleProperty, new Binding( "TitleStyle" ) { Source = scale } );
+				t.SetBinding( FrameworkElement.StyleProperty, new Binding( Scale.TitleStylePropertyName ) { Source = scale } );
 				t.Measure( new Size( double.PositiveInfinity, double.PositiveInfinity ) );
 				Canvas.SetLeft( t, point.X - 0.5 * t.DesiredSize.Width );
 				Canvas.SetTop( t, point.Y - 0.5 * t.DesiredSize.Height );
@@ -1234,7 +1234,7 @@ namespace Infragistics.Controls.Charts
 					var label = string.Format( format, Math.Round( v, pd ) );
 					var textLabel = new TextBlock() { Text = label };
 					this.overlay.Children.Add( textLabel );
-					textLabel.SetBinding( FrameworkElement.StyleProperty, new Binding( "LabelStyle" ) { Source = scale } );
+					textLabel.SetBinding( FrameworkElement.StyleProperty, new Binding( Scale.LabelStylePropertyName ) { Source = scale } );
 					textLabel.Measure( new Size( double.PositiveInfinity, double.PositiveInfinity ) );
 					Canvas.SetLeft( textLabel, point.X - 0.5 * textLabel.DesiredSize.Width );
 					Canvas.SetTop( textLabel, point.Y - 0.5 * textLabel.DesiredSize.Height );
@@ -1265,11 +1265,11 @@ namespace Infragistics.Controls.Charts
 
 			for ( int i = 0; i < w; ++i )
 			{
-				var v = (double)i / (double)(w - 1);
+				var v = (double)i / (w - 1);
 				var c = this.ValueAxis.GetColor( v );
 				var s = new SolidColorBrush( c );
 
-				r.X = (double)i;
+				r.X = i;
 				drawingContext.DrawRectangle( s, null, r );
 			}
 

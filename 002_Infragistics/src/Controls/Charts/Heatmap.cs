@@ -328,7 +328,7 @@ namespace Infragistics.Controls.Charts
 
         public object ItemsSource
         {
-            get { return (object)GetValue(ItemsSourceProperty); }
+            get { return GetValue(ItemsSourceProperty); }
             set { SetValue(ItemsSourceProperty, value); }
         }
 
@@ -580,7 +580,6 @@ namespace Infragistics.Controls.Charts
             }
             if (iData != null)
             {
-                string[] formats = iData.GetFormats();
                 pasteXmlSpreadsheet(iData.GetData("Xml Spreadsheet", true) as MemoryStream);
             }
         }
@@ -1475,7 +1474,7 @@ namespace Infragistics.Controls.Charts
                         {
                             double y = viewport.Top + viewport.Height * (row + 0.5 * stepRows) / rowCount;
                             TextBlock textBlock = textBlockCache.Get(textblockInitialise);
-                            textBlock.Text = textBlock.Text = rowFormatter.Format(rows[row]);
+                            textBlock.Text = rowFormatter.Format(rows[row]);
                             textBlock.RenderTransform = null;
                             textBlock.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
                             Canvas.SetLeft(textBlock, 0);

@@ -89,7 +89,7 @@ namespace Infragistics.Controls.Charts
             {
                 switch (e.PropertyName)
                 {
-                    case "Colors":
+                    case Scale.ColorsPropertyName:
                         refreshValueRamp(ValueAxis);
                         refreshMaterial();
                         break;
@@ -385,19 +385,18 @@ namespace Infragistics.Controls.Charts
                     break;
                 case XAxisPropertyName:
                 case YAxisPropertyName:
-                    Scale oldXAxis = ((PropertyChangedEventArgs<Scale>)e).OldValue;
-                    Scale newXAxis = ((PropertyChangedEventArgs<Scale>)e).NewValue;
-                    if (oldXAxis != null)
+                    Scale oldAxis = ((PropertyChangedEventArgs<Scale>)e).OldValue;
+                    Scale newAxis = ((PropertyChangedEventArgs<Scale>)e).NewValue;
+                    if (oldAxis != null)
                     {
-                        oldXAxis.DeregisterScaleable(this);
-                        RemoveLogicalChild(oldXAxis);
+                        oldAxis.DeregisterScaleable(this);
+                        RemoveLogicalChild(oldAxis);
                     }
-                    if (newXAxis != null)
+                    if (newAxis != null)
                     {
-                        newXAxis.RegisterScaleable(this);
-                        AddLogicalChild(newXAxis);
-                        if (newXAxis != null)
-                            newXAxis.DoAutoRange();
+                        newAxis.RegisterScaleable(this);
+                        AddLogicalChild(newAxis);
+                        newAxis.DoAutoRange();
                     }
                     refreshAxes();
                     refreshSeriesMesh();
@@ -518,9 +517,9 @@ namespace Infragistics.Controls.Charts
             {
                 for (int i = 0; i < triangulation.Count; i++)
                 {
-                    int i0 = (int)triangulation[i].v2;
-                    int i1 = (int)triangulation[i].v1;
-                    int i2 = (int)triangulation[i].v0;
+                    int i0 = triangulation[i].v2;
+                    int i1 = triangulation[i].v1;
+                    int i2 = triangulation[i].v0;
                     double z0 = zScale.GetScaledValue(valueColumn[i0]);
                     double z1 = zScale.GetScaledValue(valueColumn[i1]);
                     double z2 = zScale.GetScaledValue(valueColumn[i2]);
